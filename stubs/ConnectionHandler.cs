@@ -167,16 +167,19 @@ namespace Ixvera.Proglibs.Ipc2
                 {
                     refusal = "protocol checksum differs";
                 }
+                else
+                {
+                    lock (mLock)
+                    {
+                        mStubs[0] = (makeStub(instance, 0, this), type);
+                    }
+                }
                 var answer = Allocate(StringMarshaller.SizeOf(refusal));
                 StringMarshaller.Encode(answer.Writer, refusal, this);
                 WriteFrame(answer.Buffer);
                 if (refusal != null)
                 {
                     return;
-                }
-                lock (mLock)
-                {
-                    mStubs[0] = (makeStub(instance, 0, this), type);
                 }
                 for (var request = ReadFrame(); request != null; request = ReadFrame())
                 {

@@ -41,7 +41,7 @@ namespace Ixvera.Proglibs.Ipc2
                         StartThread(() => ch.Serve(name, chksum, type, instance, makeStub));
                     }
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
                     // The listener was stopped.
                 }
