@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Ixvera.IFace.Licenses;
 using Ixvera.IFace.Logmonitor;
 using Ixvera.IFace.Systemconfig;
@@ -10,14 +11,21 @@ using Ixvera.IFace.Ulogi;
 class RecordingServer : IUsagelogServer
 {
     public readonly List<string> Received = new List<string>();
+    // When set, every client gets this one session.
+    public IServerSession Session;
 
     public IServerSession RegisterClient(string name)
     {
         Received.Add("register " + name);
-        return new RecordingSession(Received);
+        return Session ?? new RecordingSession(Received);
     }
 
-    public void Flush() => Received.Add("server flush");
+    // Takes a while, so a flush that did not wait for the server would be seen.
+    public void Flush()
+    {
+        Thread.Sleep(50);
+        Received.Add("server flush");
+    }
 }
 
 class RecordingSession : IServerSession
@@ -34,6 +42,11 @@ class RecordingSession : IServerSession
     public void LogInstallationInformation(InstallationInformation installationInformation) => mReceived.Add("installation " + installationInformation.Description);
     public void LogWorkflowInformation(WorkflowInformation workflowInformation) => mReceived.Add("workflow " + workflowInformation.Description);
     public void LogUiAction(UiAction uiAction) => mReceived.Add("ui " + uiAction.Description);
-    public void Flush() => mReceived.Add("session flush");
+    public void Flush()
+    {
+        Thread.Sleep(50);
+        mReceived.Add("session flush");
+    }
+
     public void Unregister() => mReceived.Add("unregister");
 }
