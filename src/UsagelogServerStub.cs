@@ -84,16 +84,16 @@ namespace Ixvera.IFace.Ulogi
     	{
         // Stays null only when the default branch runs; Dus.Fatal is expected not to return,
         // otherwise the caller receives null.
-        ByteStream obid_0 = null;
+        ByteStream res = null;
 
-        // Decode the caller ID and discard it.
+        // Decode the module ID and discard it.
         ByteMarshaller.Decode(data.Reader, ch);
 
         // Figure out which method ID is being called.
-        int mi = IntMarshaller.Decode(data.Reader, ch);
+        int methodId = IntMarshaller.Decode(data.Reader, ch);
         // The cast accepts any integer, so an id with no enum member reaches the default branch
         // rather than failing here.
-        FunctionID method = (FunctionID)mi;
+        FunctionID method = (FunctionID)methodId;
 
         // Invoke the method on the service object.
         switch (method)
@@ -104,16 +104,16 @@ namespace Ixvera.IFace.Ulogi
                 // Sizes are summed before allocating so the reply buffer is exactly as large as
                 // what is written into it; adding a field means adding its SizeOf here too.
                 int sizeOfResult = 0;
-                sizeOfResult += UsagelogServerMarshaller.SizeOf((IUsagelogServer) this.Instance);
+                sizeOfResult += UsagelogServerMarshaller.SizeOf(this.Instance);
                 sizeOfResult += StringMarshaller.SizeOf(SERVER_VERSION);
 
-                obid_0 = ch.Allocate(sizeOfResult);
+                res = ch.Allocate(sizeOfResult);
                 // The request buffer is released before encoding because nothing more is read from
                 // it.
                 ch.Free(data);
 
-                UsagelogServerMarshaller.Encode(obid_0.Writer, (IUsagelogServer) this.Instance, ch, mBrokers);
-                StringMarshaller.Encode(obid_0.Writer, SERVER_VERSION, ch);
+                UsagelogServerMarshaller.Encode(res.Writer, this.Instance, ch, mBrokers);
+                StringMarshaller.Encode(res.Writer, SERVER_VERSION, ch);
                 break;
             }
 
@@ -127,7 +127,7 @@ namespace Ixvera.IFace.Ulogi
 
                 this.DecreaseReferenceCountLocked(amount);
 
-                obid_0 = ch.Allocate(0);
+                res = ch.Allocate(0);
                 ch.Free(data);
                 break;
             }
@@ -140,14 +140,14 @@ namespace Ixvera.IFace.Ulogi
                 // the service call runs.
                 ch.Free(data);
             
-                IServerSession ret_ = this.Instance.RegisterClient(name);
+                IServerSession session = this.Instance.RegisterClient(name);
             
                 int sizeOfResult = 0;
-                sizeOfResult += ServerSessionMarshaller.SizeOf(ret_);
+                sizeOfResult += ServerSessionMarshaller.SizeOf(session);
                 // The result is sized after the call returns, since the session object to encode
                 // only exists then.
-                obid_0 = ch.Allocate(sizeOfResult);
-                ServerSessionMarshaller.Encode(obid_0.Writer, ret_, ch, this.mBrokers);
+                res = ch.Allocate(sizeOfResult);
+                ServerSessionMarshaller.Encode(res.Writer, session, ch, this.mBrokers);
                 break;
             }
 
@@ -162,11 +162,9 @@ namespace Ixvera.IFace.Ulogi
                 this.Instance.Flush();
 
             
-                int sizeOfResult = 0;
-                
                 // A zero-length reply still goes back, so the caller can tell the flush has
                 // finished.
-                obid_0 = ch.Allocate(sizeOfResult);
+                res = ch.Allocate(0);
                 break;
             }
 
@@ -174,11 +172,11 @@ namespace Ixvera.IFace.Ulogi
 		default:
             // Only the USAGELOGSERVER ids are handled here; the SERVERSESSION ids fall through to
             // this branch as well.
-            Dus.Fatal("Unsupported method: " + mi);
+            Dus.Fatal("Unsupported method: " + methodId);
             break;
         }
 
-        return obid_0;
+        return res;
     	}
 
         // Increment our reference count.
