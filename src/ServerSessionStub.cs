@@ -30,10 +30,10 @@ namespace Ixvera.IFace.Ulogi
         {
             Ixvera.Proglibs.Ipc2.ByteStream res = null;
             // The module id was used for routing already and is only read here to move past it.
-            var moduleidtemp = Ixvera.Proglibs.Ipc2.ByteMarshaller.Decode(data.Reader, ch);
-            var methodid = Ixvera.Proglibs.Ipc2.IntMarshaller.Decode(data.Reader, ch);
-            var id = (FunctionID)methodid;
-            switch (id)
+            Ixvera.Proglibs.Ipc2.ByteMarshaller.Decode(data.Reader, ch);
+            var methodId = Ixvera.Proglibs.Ipc2.IntMarshaller.Decode(data.Reader, ch);
+            var method = (FunctionID)methodId;
+            switch (method)
             {
                 // Carries the count the proxy accumulated; the connection lowers it under its own
                 // lock and may drop the stub when it reaches zero.
@@ -49,85 +49,75 @@ namespace Ixvera.IFace.Ulogi
                     // read after this point in any case.
                     ch.Free(data);
                     Instance.Unregister();
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_PRESTART: {
                     var prestartEvent = Ixvera.IFace.Logmonitor.LogMessageMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogPrestart(prestartEvent);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_LICENSES: {
                     var licenses = LicenseListMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogLicenses(licenses);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_SETTINGS: {
                     var settings = SettingsListMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogSettings(settings);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_ACCESSOIRIES: {
                     var accessories = AccessoiryListMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogAccessoiries(accessories);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_PRODUCT_INFORMATION: {
                     var productInformation = ProductInformationListMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogProductInformation(productInformation);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_INSTALLATION_INFORMATION: {
                     var installationInformation = InstallationInformationMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogInstallationInformation(installationInformation);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_WORKFLOW_INFORMATION: {
                     var workflowInformation = WorkflowInformationMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogWorkflowInformation(workflowInformation);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_LOG_UI_ACTION: {
                     var uiAction = UiActionMarshaller.Decode(data.Reader, ch, mBrokers);
                     ch.Free(data);
                     Instance.LogUiAction(uiAction);
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_FLUSH: {
                     ch.Free(data);
                     Instance.Flush();
-                    var resultSize = 0;
-                    res= ch.Allocate(resultSize);
+                    res = ch.Allocate(0);
                     break;
                 }
                 default: {
                       // An unknown function id is treated as fatal rather than answered, so client
                       // and server must share the same FunctionID table.
-                      Ixvera.Proglibs.Dus.Dus.Fatal("Unsupported method: " + methodid);
+                      Ixvera.Proglibs.Dus.Dus.Fatal("Unsupported method: " + methodId);
                     break;
                 }
             }
