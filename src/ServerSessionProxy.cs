@@ -70,8 +70,7 @@ namespace Ixvera.IFace.Ulogi
 
         public void Unregister()
         {
-            int size = 9;
-            var data = mConnectionHandler.Allocate(size);
+            var data = mConnectionHandler.Allocate(9);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, StubId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(data.Writer, mModuleId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, (int)FunctionID.SERVERSESSION_UNREGISTER, mConnectionHandler);
@@ -219,8 +218,7 @@ namespace Ixvera.IFace.Ulogi
         /// </summary>
         public void Flush()
         {
-            int size = 9;
-            var data = mConnectionHandler.Allocate(size);
+            var data = mConnectionHandler.Allocate(9);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, StubId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(data.Writer, mModuleId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, (int)FunctionID.SERVERSESSION_FLUSH, mConnectionHandler);

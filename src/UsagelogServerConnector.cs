@@ -68,10 +68,9 @@ namespace Ixvera.IFace.Ulogi
             Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(data.Writer, 0x0, ch);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, 0, ch);
             var receiveData = ch.Send(data, true);
-            IUsagelogServer ret = null;
             // The reply holds the server's stub id first and its version string after, and is read
             // in that order.
-            ret = UsagelogServerMarshaller.Decode(receiveData.Reader, ch, brokers);
+            IUsagelogServer ret = UsagelogServerMarshaller.Decode(receiveData.Reader, ch, brokers);
             string version = Ixvera.Proglibs.Ipc2.StringMarshaller.Decode(receiveData.Reader, ch);
             ch.Free(receiveData);
             // A mismatch only fails the assertion; the proxy is still returned.

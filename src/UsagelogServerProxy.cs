@@ -72,9 +72,8 @@ namespace Ixvera.IFace.Ulogi
             var receiveData = mConnectionHandler.Send(data, true);
             // A null reply means the connection dropped, and the session cannot be decoded then.
             Ixvera.Proglibs.Dus.Dus.Assert(receiveData!=null, "The connection was lost unexpectedly during method call but 'UsagelogServer.RegisterClient' has a return value or out params!");
-            IServerSession ret;
             // Decoded before the reply buffer is freed, because the session id sits in it.
-            ret = ServerSessionMarshaller.Decode(receiveData.Reader, mConnectionHandler, mBrokers);
+            IServerSession ret = ServerSessionMarshaller.Decode(receiveData.Reader, mConnectionHandler, mBrokers);
             mConnectionHandler.Free(receiveData);
             // Keeps the proxy alive through the call so the finalizer cannot release the stub
             // meanwhile.
@@ -85,8 +84,7 @@ namespace Ixvera.IFace.Ulogi
 
         public void Flush()
         {
-            int size = 9;
-            var data = mConnectionHandler.Allocate(size);
+            var data = mConnectionHandler.Allocate(9);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, StubId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(data.Writer, mModuleId, mConnectionHandler);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, (int)FunctionID.USAGELOGSERVER_FLUSH, mConnectionHandler);
