@@ -34,7 +34,7 @@ namespace Ixvera.IFace.Ulogi
             dependencies.Add("logmonitor");
             dependencies.Add("datetime");
             dependencies.Add("systemconfig");
-            sInstance.RegisterServerImpl("ULOGI", allowRemote, typeof(IUsagelogServer), instance, (key, id, ch) => brokers.Ulogi.MakeUsagelogServerStub(key, id, ch, brokers, instance), dependencies);
+            sInstance.RegisterServerImpl(Defines.ModuleName, allowRemote, typeof(IUsagelogServer), instance, (key, id, ch) => brokers.Ulogi.MakeUsagelogServerStub(key, id, ch, brokers, instance), dependencies);
         }
         public static void UnregisterServer()
         {
@@ -60,13 +60,13 @@ namespace Ixvera.IFace.Ulogi
             dependencies.Add("logmonitor");
             dependencies.Add("datetime");
             dependencies.Add("systemconfig");
-            Ixvera.Proglibs.Ipc2.ConnectionHandler ch = sInstance.ConnectImpl("ULOGI", host, dependencies);
+            Ixvera.Proglibs.Ipc2.ConnectionHandler ch = sInstance.ConnectImpl(Defines.ModuleName, host, dependencies);
             // Bootstrap request: stub id 0, module 0 and function 0 ask the server for its root
             // object and version.
             var data = ch.Allocate(9);
             Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, 0, ch);
-            Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(data.Writer, 0x0, ch);
-            Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, 0, ch);
+            Ixvera.Proglibs.Ipc2.ByteMarshaller.Encode(data.Writer, 0, ch);
+            Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(data.Writer, (int)FunctionID.USAGELOGSERVER__CONNECT, ch);
             var receiveData = ch.Send(data, true);
             // The reply holds the server's stub id first and its version string after, and is read
             // in that order.
