@@ -49,10 +49,6 @@ namespace Ixvera.IFace.Ulogi
 
         public static bool operator ==(InstallationInformation lhs, InstallationInformation rhs)
         {
-            // Starting from true and combining with & leaves room to add more fields one term at a
-            // time.
-            bool eq = true;
-
             // If both are null, or both are same instance, return true.
             if (System.Object.ReferenceEquals(lhs, rhs))
             {
@@ -66,8 +62,7 @@ namespace Ixvera.IFace.Ulogi
             }
 
             // String == compares by value, and two null descriptions count as equal.
-            return eq
-                & (lhs.Description == rhs.Description);
+            return lhs.Description == rhs.Description;
         }
 
         public static bool operator !=(InstallationInformation lhs, InstallationInformation rhs)
@@ -81,7 +76,7 @@ namespace Ixvera.IFace.Ulogi
             sb.Append("InstallationInformation");
             if (this.Description != null) {
                 sb.Append("; description=");
-                sb.Append(this.Description.ToString());
+                sb.Append(this.Description);
             }
             else {
                 // Text for the null case; an empty Description still goes through the branch above
@@ -153,8 +148,6 @@ namespace Ixvera.IFace.Ulogi
 
         public static bool operator ==(WorkflowInformation lhs, WorkflowInformation rhs)
         {
-            bool eq = true;
-
             // If both are null, or both are same instance, return true.
             if (System.Object.ReferenceEquals(lhs, rhs))
             {
@@ -167,8 +160,7 @@ namespace Ixvera.IFace.Ulogi
                 return false;
             }
 
-            return eq
-                & (lhs.Description == rhs.Description);
+            return lhs.Description == rhs.Description;
         }
 
         public static bool operator !=(WorkflowInformation lhs, WorkflowInformation rhs)
@@ -182,7 +174,7 @@ namespace Ixvera.IFace.Ulogi
             sb.Append("WorkflowInformation");
             if (this.Description != null) {
                 sb.Append("; description=");
-                sb.Append(this.Description.ToString());
+                sb.Append(this.Description);
             }
             else {
                 sb.Append("; description='none'");
@@ -246,8 +238,6 @@ namespace Ixvera.IFace.Ulogi
 
         public static bool operator ==(UiAction lhs, UiAction rhs)
         {
-            bool eq = true;
-
             // If both are null, or both are same instance, return true.
             if (System.Object.ReferenceEquals(lhs, rhs))
             {
@@ -260,8 +250,7 @@ namespace Ixvera.IFace.Ulogi
                 return false;
             }
 
-            return eq
-                & (lhs.Description == rhs.Description);
+            return lhs.Description == rhs.Description;
         }
 
         public static bool operator !=(UiAction lhs, UiAction rhs)
@@ -275,7 +264,7 @@ namespace Ixvera.IFace.Ulogi
             sb.Append("UiAction");
             if (this.Description != null) {
                 sb.Append("; description=");
-                sb.Append(this.Description.ToString());
+                sb.Append(this.Description);
             }
             else {
                 sb.Append("; description='none'");
