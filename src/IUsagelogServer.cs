@@ -316,15 +316,15 @@ namespace Ixvera.IFace.Ulogi
         {
             // The snapshot keeps the count written and the items written consistent even if the
             // caller's list changes during encoding.
-            var myList = new List<LogMessage>(logList);
+            var snapshot = new List<LogMessage>(logList);
 
-            var length = myList.Count;
+            var length = snapshot.Count;
             // BinaryWriter.Write(int) writes 4 little-endian bytes, matching the 4 counted in
             // SizeOf.
             toSend.Write(length);
-            foreach (var i in myList)
+            foreach (var logMessage in snapshot)
             {
-                LogMessageMarshaller.Encode(toSend, i, ch, brokers);
+                LogMessageMarshaller.Encode(toSend, logMessage, ch, brokers);
             }
         }
 
@@ -367,14 +367,14 @@ namespace Ixvera.IFace.Ulogi
 
         public static void Encode(BinaryWriter toSend, List<LicenseName> licenseList, ConnectionHandler ch, IInterfaceBrokers brokers)
         {
-            var myList = new List<LicenseName>(licenseList);
+            var snapshot = new List<LicenseName>(licenseList);
 
-            var length = myList.Count;
+            var length = snapshot.Count;
             toSend.Write(length);
-            foreach (var i in myList)
+            foreach (var licenseName in snapshot)
             {
                 // Unlike the log list, this element marshaller takes no broker bundle.
-                LicenseNameMarshaller.Encode(toSend, i, ch);
+                LicenseNameMarshaller.Encode(toSend, licenseName, ch);
             }
         }
 
@@ -415,13 +415,13 @@ namespace Ixvera.IFace.Ulogi
 
         public static void Encode(BinaryWriter toSend, List<string> settingsList, ConnectionHandler ch, IInterfaceBrokers brokers)
         {
-            var myList = new List<string>(settingsList);
+            var snapshot = new List<string>(settingsList);
 
-            var length = myList.Count;
+            var length = snapshot.Count;
             toSend.Write(length);
-            foreach (var i in myList)
+            foreach (var setting in snapshot)
             {
-                StringMarshaller.Encode(toSend, i, ch);
+                StringMarshaller.Encode(toSend, setting, ch);
             }
         }
 
@@ -462,13 +462,13 @@ namespace Ixvera.IFace.Ulogi
 
         public static void Encode(BinaryWriter toSend, List<ModuleType> accessoiryList, ConnectionHandler ch, IInterfaceBrokers brokers)
         {
-            var myList = new List<ModuleType>(accessoiryList);
+            var snapshot = new List<ModuleType>(accessoiryList);
 
-            var length = myList.Count;
+            var length = snapshot.Count;
             toSend.Write(length);
-            foreach (var i in myList)
+            foreach (var moduleType in snapshot)
             {
-                ModuleTypeMarshaller.Encode(toSend, i, ch);
+                ModuleTypeMarshaller.Encode(toSend, moduleType, ch);
             }
         }
 
@@ -505,13 +505,13 @@ namespace Ixvera.IFace.Ulogi
 
         public static void Encode(BinaryWriter toSend, List<string> productInformationList, ConnectionHandler ch, IInterfaceBrokers brokers)
         {
-            var myList = new List<string>(productInformationList);
+            var snapshot = new List<string>(productInformationList);
 
-            var length = myList.Count;
+            var length = snapshot.Count;
             toSend.Write(length);
-            foreach (var i in myList)
+            foreach (var productInformation in snapshot)
             {
-                StringMarshaller.Encode(toSend, i, ch);
+                StringMarshaller.Encode(toSend, productInformation, ch);
             }
         }
 
